@@ -24,8 +24,9 @@ public abstract class BufferedProcessor<T>: IBufferedProcessor
     public virtual void Start()
     {
         this.cts = new CancellationTokenSource();
+        var token = this.cts.Token;
 
-        Task.Factory.StartNew(this.Process,
+        Task.Factory.StartNew(() => this.Process(token),
             this.cts.Token,
             TaskCreationOptions.LongRunning,
             TaskScheduler.Default);
@@ -55,7 +56,7 @@ public abstract class BufferedProcessor<T>: IBufferedProcessor
         this.resetEvent.Set();
     }
 
-    private void Process()
+    private void Process(CancellationToken token)
     {
         while (true)
         {
@@ -63,12 +64,12 @@ public abstract class BufferedProcessor<T>: IBufferedProcessor
             {
                 this.resetEvent.WaitOne();
                 this.resetEvent.Reset();
-                if (this.cts?.IsCancellationRequested == true)
+                if (token.IsCancellationRequested)
                     break;
 
                 while (this.buffer.Count > 0)
                 {
-                    if (this.cts?.IsCancellationRequested == true)
+                    if (token.IsCancellationRequested)
                         return;
 
                     try
