@@ -27,7 +27,7 @@ public abstract class BufferedProcessor<T>: IBufferedProcessor
         var token = this.cts.Token;
 
         Task.Factory.StartNew(() => this.Process(token),
-            this.cts.Token,
+            token,
             TaskCreationOptions.LongRunning,
             TaskScheduler.Default);
     }
