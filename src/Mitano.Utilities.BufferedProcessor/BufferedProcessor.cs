@@ -27,7 +27,7 @@ public abstract class BufferedProcessor<T>: IBufferedProcessor
         var token = this.cts.Token;
 
         Task.Factory.StartNew(() => this.Process(token),
-            token,
+            this.cts.Token,
             TaskCreationOptions.LongRunning,
             TaskScheduler.Default);
     }
